@@ -181,18 +181,18 @@ namespace CybeLia
         // La ruta no se confía: se comprueba que cae dentro de la carpeta y que el resto no la escapa.
         private static FileStream CrearUnico(string carpeta, string nombre, out string ruta)
         {
-            string baseCarpeta = Path.GetFullPath(carpeta).TrimEnd('\\') + @"\";
+            string baseCarpeta = Path.GetFullPath(carpeta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string baseNombre = Path.GetFileNameWithoutExtension(nombre);
             string extension = Path.GetExtension(nombre);
             // Names run "x.txt", "x (1).txt" … "x (999).txt"; after that the file is refused.
             for (int intento = 0; intento < 1000; intento++)
             {
                 string candidata = Path.GetFullPath(Path.Combine(baseCarpeta, intento == 0 ? nombre : baseNombre + " (" + intento + ")" + extension));
-                // Three rules: the path must start with the folder, no further backslash may
+                // Three rules: the path must start with the folder, no further separator may
                 // appear after it, and no colon may appear past the drive letter. The last rule
                 // keeps a name from targeting a stream inside another file.
                 if (!candidata.StartsWith(baseCarpeta, StringComparison.OrdinalIgnoreCase)
-                    || candidata.IndexOf('\\', baseCarpeta.Length) >= 0
+                    || candidata.IndexOf(Path.DirectorySeparatorChar, baseCarpeta.Length) >= 0
                     || candidata.IndexOf(':', 2) >= 0) throw new IOException("Ruta fuera de la carpeta de descargas");
                 if (File.Exists(candidata) || Directory.Exists(candidata)) continue;
                 try { ruta = candidata; return new FileStream(candidata, FileMode.CreateNew, FileAccess.Write, FileShare.Read); }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -30,9 +31,7 @@ namespace CybeLia.Tests
             Carpeta = Path.Combine(Path.GetTempPath(), "telrara-" + puerto);
             string dll = Path.Combine(Prueba.Raiz, "stubs", "telrara", "bin", "Debug", "net10.0", "Telrara.dll");
             proceso = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + puerto + " \"" + Carpeta + "\"")
-            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
-            proceso.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lineas) lineas.Add("err: " + e.Data); };
-            proceso.BeginErrorReadLine();
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = false });
             proceso.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lineas) lineas.Add(e.Data); };
             proceso.BeginOutputReadLine();
             Esperar(x => x.StartsWith("telrara: escuchando"));
@@ -99,6 +98,8 @@ namespace CybeLia.Tests
 
         static Prueba()
         {
+            // Cada stand-in ocupa un hilo del grupo leyendo su salida: sin margen, los envíos del agente esperan.
+            ThreadPool.SetMinThreads(64, 64);
             Raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
             Entradas = Path.GetTempFileName();
             Explorador = Path.GetTempFileName();
@@ -137,20 +138,20 @@ namespace CybeLia.Tests
         }
 
         // Espera a que la condición se cumpla (o falla pasado el tiempo).
-        internal static void Hasta(Func<bool> cumple, int ms = 10000)
+        internal static void Hasta(Func<bool> cumple, int ms = 10000, [CallerLineNumber] int linea = 0)
         {
             var reloj = Stopwatch.StartNew();
             while (!cumple())
             {
-                Assert.True(reloj.ElapsedMilliseconds < ms, "No se ha cumplido a tiempo");
+                Assert.True(reloj.ElapsedMilliseconds < ms, "No se ha cumplido a tiempo (línea " + linea + ")");
                 Thread.Sleep(30);
             }
         }
 
-        internal static T Hasta<T>(Func<T> valor, int ms = 10000) where T : class
+        internal static T Hasta<T>(Func<T> valor, int ms = 10000, [CallerLineNumber] int linea = 0) where T : class
         {
             T v = null;
-            Hasta(() => (v = valor()) != null, ms);
+            Hasta(() => (v = valor()) != null, ms, linea);
             return v;
         }
 
@@ -166,16 +167,16 @@ namespace CybeLia.Tests
         {
             Abrir();
             VentanaConsentimiento p = Pedir(tecnico);
+            Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200);
             Pulsar(p, "Permitir");
             Assert.NotNull(Srv.Mensaje("info"));
         }
 
+        // La petición del técnico, hasta que se abre la ventana de permiso.
         internal VentanaConsentimiento Pedir(string tecnico)
         {
             Srv.Tecnico("{\"t\":\"peticion\",\"tecnico\":\"" + tecnico + "\"}");
-            var p = Hasta(() => Campo<VentanaConsentimiento>(V, "permiso"));
-            Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200);
-            return p;
+            return Hasta(() => Campo<VentanaConsentimiento>(V, "permiso"));
         }
 
         internal static void Pulsar(Control raiz, string texto)

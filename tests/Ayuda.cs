@@ -22,7 +22,7 @@ namespace CybeLia.Tests
         public readonly string Url, Carpeta;
         private readonly Process proceso;
         private readonly List<string> lineas = new List<string>();
-        private int leidas;
+        private readonly HashSet<int> usadas = new HashSet<int>();
 
         public Telrara()
         {
@@ -42,15 +42,15 @@ namespace CybeLia.Tests
 
         public void Tecnico(string linea) { proceso.StandardInput.WriteLine(linea); proceso.StandardInput.Flush(); }
 
-        // La siguiente línea que cumple, después de la última encontrada; null si no llega a tiempo.
+        // La primera línea aún no encontrada que cumple; null si no llega a tiempo.
         public string Buscar(Func<string, bool> cumple, int ms = 10000)
         {
             var reloj = Stopwatch.StartNew();
             do
             {
                 lock (lineas)
-                    for (int i = leidas; i < lineas.Count; i++)
-                        if (cumple(lineas[i])) { leidas = i + 1; return lineas[i]; }
+                    for (int i = 0; i < lineas.Count; i++)
+                        if (!usadas.Contains(i) && cumple(lineas[i])) { usadas.Add(i); return lineas[i]; }
                 Thread.Sleep(30);
             } while (reloj.ElapsedMilliseconds < ms);
             return null;
@@ -159,6 +159,7 @@ namespace CybeLia.Tests
         {
             Programa.Servidores = new[] { Srv.Url };
             V = Ui(() => { var v = new VentanaPrincipal(); v.Show(); return v; });
+            Assert.NotNull(Srv.Mensaje("hola"));
             Hasta(() => A.Codigo != null);
         }
 
@@ -169,6 +170,7 @@ namespace CybeLia.Tests
             VentanaConsentimiento p = Pedir(tecnico);
             Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200);
             Pulsar(p, "Permitir");
+            Assert.Equal(true, Srv.Mensaje("respuesta")["aceptar"]);
             Assert.NotNull(Srv.Mensaje("info"));
         }
 

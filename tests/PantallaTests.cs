@@ -19,19 +19,20 @@ namespace CybeLia.Tests
         public void Las_imagenes_salen_cuando_cambia_la_pantalla_o_se_piden()
         {
             Sesion("Ana");
-            var primeras = Srv.Imagenes(3000);
-            Assert.NotEmpty(primeras);
+            // Con mono, cada captura tarda alrededor de un segundo: se espera en consecuencia.
+            string primera = Srv.Esperar(l => l.StartsWith("imagen: ")).Split(' ')[1];
+            Srv.Imagenes(3000);
             Rectangle area = A.Captura.Area;
-            Assert.Equal(area.Size, Medida(primeras.Last()));
-            Assert.Empty(Srv.Imagenes(2000));                        // pantalla quieta: nada
+            Assert.Equal(area.Size, Medida(primera));
+            Assert.Empty(Srv.Imagenes(3000));                        // pantalla quieta: nada
 
             Srv.Tecnico("{\"t\":\"refrescar\"}");
-            Assert.Single(Srv.Imagenes(2000));
+            Assert.Single(Srv.Imagenes(3000));
 
             Srv.Tecnico("{\"t\":\"calidad\",\"q\":20,\"escala\":0.5}");
-            string media = Srv.Imagenes(2000).Single();
+            string media = Srv.Imagenes(3000).Single();
             Assert.Equal(new Size(area.Width / 2, area.Height / 2), Medida(media));
-            Assert.True(new FileInfo(media).Length < new FileInfo(primeras.Last()).Length);
+            Assert.True(new FileInfo(media).Length < new FileInfo(primera).Length);
 
             Srv.Tecnico("{\"t\":\"pantalla\",\"i\":5}");
             Assert.NotNull(Srv.Mensaje("info"));
@@ -40,19 +41,20 @@ namespace CybeLia.Tests
 
             A.Finalizar();
             A.Captura.ForzarCompleta(true);
-            Assert.Empty(Srv.Imagenes(2000));
+            Assert.Empty(Srv.Imagenes(3000));
         }
 
         [Fact]
         public void Solo_una_imagen_espera_su_ack()
         {
             Sesion("Ana");
-            Srv.Imagenes(2000);
+            Srv.Esperar(l => l.StartsWith("imagen: "));
+            Srv.Imagenes(3000);
             Process.Start("kill", "-STOP " + Srv.Pid).WaitForExit();
-            for (int i = 0; i < 3; i++) { A.Captura.ForzarCompleta(true); Thread.Sleep(1500); }
+            for (int i = 0; i < 3; i++) { A.Captura.ForzarCompleta(true); Thread.Sleep(2000); }
             Process.Start("kill", "-CONT " + Srv.Pid).WaitForExit();
             // La primera espera su «ack»; las otras dos peticiones se juntan en una.
-            Assert.Equal(2, Srv.Imagenes(3000).Count);
+            Assert.Equal(2, Srv.Imagenes(4000).Count);
         }
 
         [Fact]

@@ -16,7 +16,6 @@ namespace CybeLia.Tests
         public void Arranque_muestra_el_codigo_agrupado_y_espera()
         {
             Abrir();
-            Assert.NotNull(Srv.Mensaje("hola"));
             Hasta(() => Estado == "Esperando a que Telrara se conecte");
             string codigo = Campo<string>(V, "codigo");
             Assert.Matches("^[0-9]{9}$", codigo);
@@ -77,9 +76,7 @@ namespace CybeLia.Tests
             foreach (var forma in formas)
             {
                 forma(Pedir("Ana"));
-                var r = Srv.Mensaje("respuesta");
-                Assert.True(r != null, "sin respuesta: " + Array.IndexOf(formas, forma));
-                Assert.Equal(false, r["aceptar"]);
+                Assert.Equal(false, Srv.Mensaje("respuesta")["aceptar"]);
                 Hasta(() => Estado == "Has rechazado la conexión.");
                 Ui(() => Poner(V, "estado", ""));
             }
@@ -112,7 +109,7 @@ namespace CybeLia.Tests
             Srv.Tecnico("{\"t\":\"inicio\",\"tecnico\":\"Ana\"}");
             Hasta(() => RegistroNuevo().Contains("(nueva): ya hay una sesión"));
             Srv.Tecnico("{\"t\":\"peticion\",\"tecnico\":\"Luis\"}");
-            Assert.Equal(false, Srv.Mensaje("respuesta")["aceptar"]);
+            Srv.Esperar(l => l.Contains("{\"t\":\"respuesta\",\"aceptar\":false}"));
             Assert.Null(Campo<VentanaConsentimiento>(V, "permiso"));
             Assert.True(A.EnSesion);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -49,13 +50,13 @@ namespace CybeLia.Tests
         }
 
         [Fact]
-        public void Un_archivo_va_entero_al_tecnico()
+        public async Task Un_archivo_va_entero_al_tecnico()
         {
             Sesion("Ana");
             string origen = Temporal(600000);
             try
             {
-                A.Archivos.EnviarAlTecnico(origen).Wait();
+                await A.Archivos.EnviarAlTecnico(origen);
                 string linea = Srv.Esperar(l => l.StartsWith("archivo: "));
                 Assert.Equal(File.ReadAllBytes(origen), File.ReadAllBytes(linea.Split(' ')[1]));
                 Hasta(() => Historial.Contains("Has enviado «" + Path.GetFileName(origen) + "»."));

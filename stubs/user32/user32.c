@@ -17,7 +17,6 @@ typedef struct { uint32_t tipo; union { raton mi; teclado ki; } u; } entrada;
 int AddClipboardFormatListener(void *ventana) { return 1; }
 int RemoveClipboardFormatListener(void *ventana) { return 1; }
 int ReleaseCapture(void) { return 1; }
-intptr_t SendMessageW(void *ventana, int msg, intptr_t w, intptr_t l) { return 0; }
 intptr_t SendMessage(void *ventana, int msg, intptr_t w, intptr_t l) { return 0; }
 int ShowWindow(void *ventana, int como) { return 1; }
 int SetWindowPos(void *ventana, void *despues, int x, int y, int cx, int cy, unsigned flags) { return 1; }

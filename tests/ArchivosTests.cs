@@ -2,16 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Xunit;
 
 namespace CybeLia.Tests
 {
     public class ArchivosTests : Prueba
     {
-        private VentanaChat Chat { get { return Campo<VentanaChat>(V, "chat"); } }
-        private string Historial { get { return Ui(() => Campo<RichTextBox>(Chat, "historial").Text); } }
-
         private static string Temporal(int tam)
         {
             string ruta = Path.Combine(Path.GetTempPath(), "prueba-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".bin");
@@ -32,7 +28,7 @@ namespace CybeLia.Tests
                 Srv.Tecnico("archivo " + origen);
                 Assert.Equal(nombre, Srv.Mensaje("recibido")["nombre"]);
                 Assert.Equal(File.ReadAllBytes(origen), File.ReadAllBytes(Path.Combine(Archivos.Carpeta, nombre)));
-                Hasta(() => Historial.Contains("Has recibido «" + nombre + "»"));
+                Hasta(() => Historial(Chat).Contains("Has recibido «" + nombre + "»"));
 
                 Srv.Tecnico("archivo " + origen);
                 Assert.Equal(otro, Srv.Mensaje("recibido")["nombre"]);
@@ -59,7 +55,7 @@ namespace CybeLia.Tests
                 await A.Archivos.EnviarAlTecnico(origen);
                 string linea = Srv.Esperar(l => l.StartsWith("archivo: "));
                 Assert.Equal(File.ReadAllBytes(origen), File.ReadAllBytes(linea.Split(' ')[1]));
-                Hasta(() => Historial.Contains("Has enviado «" + Path.GetFileName(origen) + "»."));
+                Hasta(() => Historial(Chat).Contains("Has enviado «" + Path.GetFileName(origen) + "»."));
             }
             finally { File.Delete(origen); }
         }
@@ -73,7 +69,7 @@ namespace CybeLia.Tests
             Func<string, string> motivo = m =>
             {
                 string chat = (string)Srv.Mensaje("chat")["texto"];
-                Hasta(() => Historial.Contains(m));
+                Hasta(() => Historial(Chat).Contains(m));
                 return chat;
             };
 

@@ -167,8 +167,13 @@ namespace CybeLia.Tests
         internal void Sesion(string tecnico = "Ana")
         {
             Abrir();
+            Permitir(tecnico);
+        }
+
+        internal void Permitir(string tecnico)
+        {
             VentanaConsentimiento p = Pedir(tecnico);
-            Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200);
+            EsperarProteccion();
             Pulsar(p, "Permitir");
             Assert.Equal(true, Srv.Mensaje("respuesta")["aceptar"]);
             Assert.NotNull(Srv.Mensaje("info"));
@@ -180,6 +185,13 @@ namespace CybeLia.Tests
             Srv.Tecnico("{\"t\":\"peticion\",\"tecnico\":\"" + tecnico + "\"}");
             return Hasta(() => Campo<VentanaConsentimiento>(V, "permiso"));
         }
+
+        // Lo que tarda en valer el «Permitir» de una ventana de consentimiento recién abierta.
+        internal static void EsperarProteccion() { Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200); }
+
+        internal VentanaChat Chat { get { return Campo<VentanaChat>(V, "chat"); } }
+
+        internal static string Historial(VentanaChat c) { return Ui(() => Campo<RichTextBox>(c, "historial").Text); }
 
         internal static void Pulsar(Control raiz, string texto)
         {

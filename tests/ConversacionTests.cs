@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -8,9 +7,6 @@ namespace CybeLia.Tests
 {
     public class ConversacionTests : Prueba
     {
-        private VentanaChat Chat { get { return Campo<VentanaChat>(V, "chat"); } }
-        private string Historial(VentanaChat c) { return Ui(() => Campo<RichTextBox>(c, "historial").Text); }
-
         [Fact]
         public void El_portapapeles_va_en_los_dos_sentidos()
         {
@@ -58,7 +54,7 @@ namespace CybeLia.Tests
             var pregunta = Hasta(() => Campo<VentanaConsentimiento>(V, "grabar"));
             Hasta(() => entradas().Contains("teclado 0xa0 0x0 0x2"));
             Srv.Tecnico("{\"t\":\"m\",\"x\":0.5,\"y\":0.5}");
-            Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200);
+            EsperarProteccion();
             Assert.DoesNotContain(entradas(), l => l.StartsWith("raton"));
             Pulsar(pregunta, "Permitir");
             Assert.Equal(true, Srv.Mensaje("grabar_respuesta")["aceptar"]);
@@ -72,7 +68,7 @@ namespace CybeLia.Tests
             // Respondida con el enlace caído, la respuesta sale al reanudar.
             Srv.Tecnico("{\"t\":\"grabar\"}");
             pregunta = Hasta(() => Campo<VentanaConsentimiento>(V, "grabar"));
-            Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200);
+            EsperarProteccion();
             Srv.Tecnico("cortar");
             Hasta(() => !A.EnSesion, 5000);
             Pulsar(pregunta, "No permitir");

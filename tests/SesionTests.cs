@@ -148,11 +148,7 @@ namespace CybeLia.Tests
             Hasta(() => Estado == "Has terminado la sesión." && Barra == null);
             Assert.Equal(A.Codigo, Campo<string>(V, "codigo"));
 
-            Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200);
-            var p = Pedir("Luis");
-            Thread.Sleep(VentanaConsentimiento.ProteccionClicMs + 200);
-            Pulsar(p, "Permitir");
-            Assert.NotNull(Srv.Mensaje("info"));
+            Permitir("Luis");
             Srv.Tecnico("{\"t\":\"tecnico_fuera\"}");
             Hasta(() => Estado == "El técnico ha terminado la sesión." && Barra == null);
             Assert.False(A.EnSesion);

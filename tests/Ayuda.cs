@@ -177,6 +177,7 @@ namespace CybeLia.Tests
             Pulsar(p, "Permitir");
             Assert.Equal(true, Srv.Mensaje("respuesta")["aceptar"]);
             Assert.NotNull(Srv.Mensaje("info"));
+            Hasta(() => Chat);   // la barra y el chat ya están abiertos
         }
 
         // La petición del técnico, hasta que se abre la ventana de permiso.

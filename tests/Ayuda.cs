@@ -98,8 +98,6 @@ namespace CybeLia.Tests
 
         static Prueba()
         {
-            // Cada stand-in ocupa un hilo del grupo leyendo su salida: sin margen, los envíos del agente esperan.
-            ThreadPool.SetMinThreads(64, 64);
             Raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
             Entradas = Path.GetTempFileName();
             Explorador = Path.GetTempFileName();

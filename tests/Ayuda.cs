@@ -209,6 +209,7 @@ namespace CybeLia.Tests
         // Lo que se ha escrito en el registro desde que empezó la prueba.
         internal string RegistroNuevo()
         {
+            if (!File.Exists(Registro.Ruta)) return "";   // en un equipo nuevo aún no hay registro
             using (var f = new FileStream(Registro.Ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var r = new StreamReader(f)) { f.Seek(inicioRegistro, SeekOrigin.Begin); return r.ReadToEnd(); }
         }

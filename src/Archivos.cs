@@ -234,7 +234,6 @@ namespace CybeLia
             // for incoming files.
             lock (cerrojo) id = siguienteId++;
             FileInfo datos = new FileInfo(ruta);
-            await c.EnviarTexto(Agente.AJson(Agente.J("t", "fi", "id", id, "nombre", datos.Name, "tam", datos.Length))).ConfigureAwait(false);
             byte[] paquete = new byte[5 + Trozo];
             // Type byte 2 and the id fill the first 5 bytes once; each read refills only the data
             // part.
@@ -242,9 +241,14 @@ namespace CybeLia
             BitConverter.GetBytes(id).CopyTo(paquete, 1);
             using (FileStream fs = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
+                // Se anuncia el tamaño del archivo ya abierto y se manda eso justo: lo que otro
+                // programa le añada mientras tanto no cuenta.
+                long quedan = fs.Length;
+                await c.EnviarTexto(Agente.AJson(Agente.J("t", "fi", "id", id, "nombre", datos.Name, "tam", quedan))).ConfigureAwait(false);
                 int n;
-                while ((n = fs.Read(paquete, 5, Trozo)) > 0)
+                while (quedan > 0 && (n = fs.Read(paquete, 5, (int)Math.Min(Trozo, quedan))) > 0)
                 {
+                    quedan -= n;
                     // If the session connection was replaced, the rest is not sent and no end
                     // notice goes out.
                     if (!ReferenceEquals(agente.ConexionDeSesion, c)) { agente.Ui.Nota("Se ha cortado el envío de «" + datos.Name + "»."); return; }
@@ -290,7 +294,10 @@ namespace CybeLia
                 // An extension over 20 characters is dropped rather than kept. For example, a
                 // 130-character name ending ".pdf" becomes 116 characters plus ".pdf".
                 if (ext.Length > 20) ext = "";
-                nombre = nombre.Substring(0, 120 - ext.Length).TrimEnd('.', ' ') + ext;
+                int corte = 120 - ext.Length;
+                // No cortar en medio de un par suplente.
+                if (char.IsHighSurrogate(nombre[corte - 1])) corte--;
+                nombre = nombre.Substring(0, corte).TrimEnd('.', ' ') + ext;
             }
             return nombre;
         }

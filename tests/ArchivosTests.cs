@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -56,6 +57,16 @@ namespace CybeLia.Tests
                 string linea = Srv.Esperar(l => l.StartsWith("archivo: "));
                 Assert.Equal(File.ReadAllBytes(origen), File.ReadAllBytes(linea.Split(' ')[1]));
                 Hasta(() => Historial(Chat).Contains("Has enviado «" + Path.GetFileName(origen) + "»."));
+
+                // Lo que otro programa le añade mientras sale no cuenta: llega lo anunciado.
+                byte[] antes = File.ReadAllBytes(origen);
+                var enviando = Campo<SemaphoreSlim>(Campo<Conexion>(A, "con"), "enviando");
+                enviando.Wait();
+                Task envio = A.Archivos.EnviarAlTecnico(origen);
+                File.AppendAllText(origen, "más");
+                enviando.Release();
+                await envio;
+                Assert.Equal(antes, File.ReadAllBytes(Srv.Esperar(l => l.StartsWith("archivo: ")).Split(' ')[1]));
             }
             finally { File.Delete(origen); }
         }

@@ -24,6 +24,7 @@ namespace CybeLia.Tests
             string largo = Archivos.Limpiar(new string('n', 130) + ".pdf");
             Assert.Equal(new string('n', 116) + ".pdf", largo);
             Assert.Equal(120, Archivos.Limpiar(new string('n', 100) + "." + new string('e', 30)).Length);
+            Assert.Equal(new string('n', 115) + ".txt", Archivos.Limpiar(new string('n', 115) + "\uD83D\uDE00" + new string('n', 10) + ".txt"));
         }
 
         [Fact]

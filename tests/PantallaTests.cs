@@ -42,6 +42,10 @@ namespace CybeLia.Tests
             A.Finalizar();
             A.Captura.ForzarCompleta(true);
             Assert.Empty(Srv.Imagenes(3000));
+
+            // La sesión siguiente vuelve a la calidad y la escala de siempre.
+            Permitir("Luis");
+            Assert.Equal(area.Size, Medida(Srv.Esperar(l => l.StartsWith("imagen: ")).Split(' ')[1]));
         }
 
         [Fact]

@@ -21,6 +21,12 @@ namespace CybeLia.Tests
                 Llamar(V, "WndProc", Message.Create(V.Handle, Nativo.WM_CLIPBOARDUPDATE, IntPtr.Zero, IntPtr.Zero));
             });
             Assert.Equal("copiado aquí", Srv.Mensaje("clip")["texto"]);
+
+            // En la sesión siguiente, la misma copia sale otra vez.
+            A.Finalizar();
+            Permitir("Luis");
+            Ui(() => Llamar(V, "WndProc", Message.Create(V.Handle, Nativo.WM_CLIPBOARDUPDATE, IntPtr.Zero, IntPtr.Zero)));
+            Assert.Equal("copiado aquí", Srv.Mensaje("clip")["texto"]);
         }
 
         [Fact]

@@ -38,6 +38,18 @@ namespace CybeLia
 
         protected override bool ShowWithoutActivation { get { return true; } }
 
+        // Siempre encima por el estilo de la ventana: con TopMost, Windows Forms la activa al
+        // crearla y se lleva el foco de lo que la persona está escribiendo.
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                CreateParams cp = base.CreateParams;
+                cp.ExStyle |= 0x00000008; // siempre encima
+                return cp;
+            }
+        }
+
         public VentanaChat(Agente agente, VentanaPrincipal principal, string tecnico)
         {
             this.agente = agente;
@@ -45,7 +57,6 @@ namespace CybeLia
 
             Text = "Chat con " + tecnico + " (Telrara)";
             FormBorderStyle = FormBorderStyle.SizableToolWindow;
-            TopMost = true;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
             AutoScaleMode = AutoScaleMode.None;
@@ -253,8 +264,8 @@ namespace CybeLia
                 return;
             }
             int quitar = 0;
-            // Example: at 121000 characters with blocks of 40000, 50000 and 31000, the first two
-            // are removed, leaving 31000.
+            // Example: at 121000 characters with blocks of 40000, 50000 and 31000, only the first
+            // is removed, leaving 81000.
             while (largoHistorial - quitar > 90000 && bloques.Count > 1)
             {
                 quitar += bloques.First.Value;
@@ -294,7 +305,8 @@ namespace CybeLia
             {
                 Show();
             }
-            // The window is not activated; the taskbar flash is the only cue to the user.
+            // The window is not activated; the flash (title bar, as it has no taskbar button) is
+            // the only cue to the user.
             Nativo.Parpadear(Handle);
         }
 

@@ -116,9 +116,9 @@ namespace CybeLia
 
         public void Arrancar()
         {
-            // The cast to Func<Task> picks the Task.Run overload that unwraps the async loop, so
-            // the returned task follows BucleRed itself and not just its first await.
-            Task.Run((Func<Task>)BucleRed);
+            // Task.Run takes BucleRed as a Func<Task> and unwraps the async loop, so the returned
+            // task follows BucleRed itself and not just its first await.
+            Task.Run(BucleRed);
         }
 
         /// <summary>
@@ -694,7 +694,7 @@ namespace CybeLia
                 Entrada.LiberarTodo();
             }
             Archivos.CancelarTodo();
-            Task t = Task.Run((Action)delegate
+            Task t = Task.Run(delegate
             {
                 try
                 {

@@ -193,9 +193,8 @@ namespace CybeLia
             }
 
             Nota("Enviando «" + Path.GetFileName(ruta) + "»…");
-            // Captured before the background task; the failure note goes through the main window
-            // rather than touching this form's controls from a worker thread.
-            VentanaPrincipal p = principal;
+            // The failure note goes through the main window rather than touching this form's
+            // controls from a worker thread.
             Task.Run(async delegate
             {
                 try
@@ -207,7 +206,7 @@ namespace CybeLia
                 catch (Exception ex)
                 {
                     Registro.Error(ex);
-                    p.Nota("No se ha podido enviar el archivo.");
+                    principal.Nota("No se ha podido enviar el archivo.");
                 }
             });
         }

@@ -97,13 +97,13 @@ namespace CybeLia
             botonEnviar.Location = new Point(ClientSize.Width - S(16f) - botonEnviar.Width, S(12f));
 
             Panel cajaTexto = new Panel();
-            cajaTexto.BackColor = Lumio.Suave2;
+            cajaTexto.BackColor = Lumio.Suave;
             cajaTexto.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             cajaTexto.Bounds = new Rectangle(S(16f), S(12f), botonEnviar.Left - S(8f) - S(16f), S(40f));
 
             entrada = new TextBox();
             entrada.BorderStyle = BorderStyle.None;
-            entrada.BackColor = Lumio.Suave2;
+            entrada.BackColor = Lumio.Suave;
             entrada.ForeColor = Lumio.Texto;
             entrada.Font = Lumio.Fuente(10f, FontStyle.Regular);
             entrada.MaxLength = 10000;
